@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SmartConverterWPF
+{
+    public partial class App : Application
+    {
+    }
+}
