@@ -69,5 +69,12 @@ namespace SmartConverterWPF.Tests
             Assert.Equal(Path.Combine(supportFolder, "ad-video.png"), AdManager.SharedInstance().getImage(index));
             Assert.Equal("http://ads.example/video", AdManager.SharedInstance().getURL(index).Value);
         }
+
+        [Fact]
+        public void serverAdsAreFetchedOverAnEncryptedConnection()
+        {
+            AdManager.SharedInstance();
+            Assert.NotNull(LoopbackProxy.waitForRequest("CONNECT download.daldebex.example:443 "));
+        }
     }
 }

@@ -16,7 +16,7 @@ namespace SmartConverterWPF.Ads {
 		private const String SUPPORT_DIRECTORY = "SmartConverter";
 		private const String ADS_FILENAME = "ads-smartconverter";
 		private const String ADS_DALDEBEX_FILENAME = "ads-smartconverter";
-		private const String ADS_URL = "http://download.daldebex.example/scw";
+		private const String ADS_URL = "https://download.daldebex.example/scw";
 		private const String BASE_PLIST = "ads-smartconverter.plist";
 		public static AdManager SharedInstance() { return AdManager.sharedInstance; }
 		private static AdManager sharedInstance = new AdManager();
@@ -136,7 +136,7 @@ namespace SmartConverterWPF.Ads {
 				Console.WriteLine("No Ads found on server");
 				return;
 			}
-			var encoding = new System.Text.ASCIIEncoding();
+			var encoding = new System.Text.UTF8Encoding();
 			var bytes = encoding.GetBytes(plist);
 			var d = (Dictionary<String, Object>)Plist.readPlist(bytes);
 			var a = (List<Object>)d["ads"];
@@ -166,7 +166,7 @@ namespace SmartConverterWPF.Ads {
 					continue;
 				}
 				Console.WriteLine("Checking " + pathToImage);
-				if(!File.Exists(pathToImage) || imageVersions[imageName]!=(int)pickList["version"]) {
+				if(!File.Exists(pathToImage) || imageVersions == null || !imageVersions.ContainsKey(imageName) || imageVersions[imageName]!=(int)pickList["version"]) {
 					var url = new Url(ADS_URL + "/" + imageName);
 					Console.WriteLine("Loading " + url.ToString());
 					SaveImageFromUrl(url, pathToImage);
@@ -228,21 +228,19 @@ namespace SmartConverterWPF.Ads {
 			try {
 				var request = (HttpWebRequest)WebRequest.Create(url.Value);
 
-				var response = (HttpWebResponse)request.GetResponse();
-				var binaryReader = new BinaryReader(response.GetResponseStream());
-				FileStream fileOutStream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
-				int i, total = 0;
-				int size = 5000;
-				var inBuffer = new byte[size];
-				while((i=binaryReader.Read(inBuffer, 0, size)) > 0) {
-					total += i;
-					fileOutStream.Write(inBuffer, 0, i);
-					Console.WriteLine("{0} :: {1}({2})", filename, i, total);
+				using(var response = (HttpWebResponse)request.GetResponse())
+				using(var binaryReader = new BinaryReader(response.GetResponseStream()))
+				using(FileStream fileOutStream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)) {
+					int i, total = 0;
+					int size = 5000;
+					var inBuffer = new byte[size];
+					while((i=binaryReader.Read(inBuffer, 0, size)) > 0) {
+						total += i;
+						fileOutStream.Write(inBuffer, 0, i);
+						Console.WriteLine("{0} :: {1}({2})", filename, i, total);
+					}
+					return total;
 				}
-				fileOutStream.Close();
-				binaryReader.Close();
-				response.Close();
-				return total;
 			} catch(Exception e) {
 				Console.WriteLine("Unable to load image {0} ({1})", url.Value, e.ToString());
 				return 0;
