@@ -46,11 +46,11 @@ namespace SmartConverterWPF
             var manager = AdManager.SharedInstance();
 
             var ad_index = manager.getNextAd(info);
-            // A negative index means the manager has no ad to show, so the built-in image is used.
-            // This branch leaves click_link as it was, so a click opens the previous ad's link, or
-            // nothing if none was set.
+            // A negative index means the manager has no ad to show, so the built-in image is used,
+            // with no link to open.
             if (ad_index < 0)
             {
+                this.click_link = null;
                 var file = new BitmapImage();
                 file.BeginInit();
                 // OnLoad decodes the whole image at EndInit, so the pack resource is not read
@@ -81,9 +81,11 @@ namespace SmartConverterWPF
             var file2 = new BitmapImage();
             file2.BeginInit();
             // The image file must exist and be readable, or FileStream throws and no timer or
-            // visibility is set.
+            // visibility is set. OnLoad decodes it at EndInit, so the file is closed right after.
+            file2.CacheOption = BitmapCacheOption.OnLoad;
             file2.StreamSource = new FileStream(image_location, FileMode.Open, FileAccess.Read);
             file2.EndInit();
+            file2.StreamSource.Close();
             image.Source = file2;
             image.Stretch = Stretch.Uniform;
             // This start time is reset on every Setup call, so openTime always covers the latest
@@ -111,10 +113,10 @@ namespace SmartConverterWPF
         /// <param name="e"></param>
         private void close_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            // Only the two images are hidden, and the control stays visible, so the dark backdrop
-            // from OnRender stays on screen.
+            // The control is hidden too, so the dark backdrop from OnRender goes with the ad.
             image.Visibility = Visibility.Hidden;
             closeImage.Visibility = Visibility.Hidden;
+            this.Visibility = Visibility.Hidden;
         }
         /// <summary>
         /// Handles clicking ad opens the advertiser URL.
