@@ -311,6 +311,12 @@ namespace SmartConverterWPF
             hideAd();
 
             updateButtons();
+
+            // The destination was changed during the conversion, so it is matched now.
+            if(!bIsMatched)
+            {
+                destChanged();
+            }
 		}
 
         public void finishedThumbnailWithError(string err)
@@ -372,6 +378,11 @@ namespace SmartConverterWPF
 
         private void openFile(string fname)
         {
+            // A running conversion is cancelled or finished before another file is opened.
+            if(state == ConvertState.Converting)
+            {
+                return;
+            }
             // Each new file starts as NotReady until the read and the match both succeed.
             state = ConvertState.NotReady;
 
@@ -505,7 +516,18 @@ namespace SmartConverterWPF
 		}
 
 		internal void destChanged()
-		{			
+		{
+            // A new destination needs its own match before Convert is enabled again. A running
+            // conversion keeps its match; the new destination is matched when it ends.
+            bIsMatched = false;
+            if(state == ConvertState.Converting)
+            {
+                return;
+            }
+            if(state != ConvertState.ReadError)
+            {
+                state = ConvertState.NotReady;
+            }
 			updateButtons();
 
 			if(cd != null && filename != null)
@@ -634,6 +656,10 @@ namespace SmartConverterWPF
                     {
                         extraLeft.Content = audinfo;
                     }
+                }
+                else
+                {
+                    extraRight.Content = "";
                 }
             }
             catch(Exception e)
