@@ -112,6 +112,9 @@ namespace SmartConverterCommon {
 						dc.DrawImage(cb, dest);
 					} else { // WIDE thumb
 						double fixed_h = thumb.PixelHeight * a;
+						if(fixed_h > thumb.PixelWidth) {
+							fixed_h = thumb.PixelWidth;
+						}
 						CroppedBitmap cb = new CroppedBitmap(thumb, new Int32Rect((int)((thumb.PixelWidth - fixed_h) / 2), 0, (int)fixed_h, thumb.PixelHeight));
 						dc.DrawImage(cb, new Rect(pad + right_pad, lpad + vpad, w - right_pad * 2, h - vpad * 2));
 					}
