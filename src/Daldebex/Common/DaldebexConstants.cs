@@ -224,11 +224,23 @@ namespace Daldebex.Common
                 foreach (ManagementObject mo in collection)
                 {
                     processors = processors + mo["Description"] + " (" + mo["CurrentClockSpeed"] + "Mhz:" + mo["AddressWidth"] + "bit),";
+                    mo.Dispose();
                 }
             }
             catch(Exception e) 
             {
                 processors = processors + "Exception: " + e.Message;
+            }
+            finally
+            {
+                if (collection != null)
+                {
+                    collection.Dispose();
+                }
+                if (searcher != null)
+                {
+                    searcher.Dispose();
+                }
             }
             return processors;
         }

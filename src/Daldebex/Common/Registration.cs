@@ -987,9 +987,19 @@ namespace Daldebex.Common
             try
             {
                 WebRequest request = WebRequest.Create(url);
-                // Sent without waiting. The response is never read, and failures are only written
+                // Sent without waiting. The response is closed unread, and failures are only written
                 // to the console.
-                request.BeginGetResponse(null, null);
+                request.BeginGetResponse(delegate(IAsyncResult result)
+                {
+                    try
+                    {
+                        request.EndGetResponse(result).Close();
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("Failed to send server request {0}", e.ToString());
+                    }
+                }, null);
             }
             catch (Exception e)
             {
